@@ -77,14 +77,14 @@ namespace LeishenC16
                                                                      * (360));
 
         /// <summary>
-        /// Runs until an exception escapes. The caller's thread then calls it again, which binds
-        /// both ports anew.
+        /// Runs until an exception escapes, which releases both ports. The caller's thread then
+        /// calls it again, which binds both ports anew.
         /// </summary>
         private void Start()
         {
             //udp socket
             Console.WriteLine("RSLidar16 MSOP Starting...");
-            UdpClient udpClientMSOP = new UdpClient();
+            using UdpClient udpClientMSOP = new UdpClient();
             byte[] pack;
             udpClientMSOP.Client.Bind(new IPEndPoint(IPAddress.Any, MsopPort));
 
@@ -93,7 +93,7 @@ namespace LeishenC16
 
             //for HOST to listen to device information packets              
             Console.WriteLine("LeishenC16 DIFOP Starting...");
-            var difoPclient = new UdpClient();
+            using var difoPclient = new UdpClient();
             difoPclient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
             // Receive overwrites this with the actual sender, so the initial address and port only
             // fill the ref slot.
@@ -238,8 +238,15 @@ namespace LeishenC16
                     ticLast = ticNew;
 
                     // Refreshes the motor speed on a separate thread whenever scanC lands on a
-                    // multiple of 10.
-                    if (scanC % 10 == 0) new Thread(Recive_DIFOP).Start();
+                    // multiple of 10. A refresh still waiting when the ports are released ends
+                    // quietly.
+                    if (scanC % 10 == 0)
+                        new Thread(() =>
+                        {
+                            try { Recive_DIFOP(); }
+                            catch (ObjectDisposedException) { }
+                            catch (SocketException) { }
+                        }).Start();
                 }
             }
 
