@@ -88,19 +88,19 @@ namespace LeishenC16
             byte[] pack;
             udpClientMSOP.Client.Bind(new IPEndPoint(IPAddress.Any, MsopPort));
 
-            var RemoteIpEndPointDifop = new IPEndPoint(IPAddress.Any, DifopPort);
+            var RemoteIpEndPointMsop = new IPEndPoint(IPAddress.Any, DifopPort);
             Console.WriteLine($"RSLidar16 starts streaming on port {MsopPort}");
 
             //for HOST to listen to device information packets              
             Console.WriteLine("LeishenC16 DIFOP Starting...");
-            using var difoPclient = new UdpClient();
-            difoPclient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
+            using var difopClient = new UdpClient();
+            difopClient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
             // Receive overwrites this with the actual sender, so the initial address and port only
             // fill the ref slot.
-            var difoPsendEndPoint = new IPEndPoint(IPAddress.Any, MsopPort);
+            var difopSendEndPoint = new IPEndPoint(IPAddress.Any, MsopPort);
             // Blocks until the target sends a settings packet, so ScanInterval is known before any
             // point timing is computed.
-            Recive_DIFOP();
+            Receive_DIFOP();
             long lastTic = 0;
             long ticLast = 0;
             var lastFrame = new List<LidarPoint3D>();
@@ -108,15 +108,15 @@ namespace LeishenC16
             var newFrame = new List<LidarPoint3D>();
             // -1 marks that no stamp has been seen; pTime is a running device time in microseconds
             // that does not wrap at the hour.
-            long pickTIDF = -1;
+            long prevTic = -1;
             long pTime = 0;
             while (true)
             {
-                pack = udpClientMSOP.Receive(ref RemoteIpEndPointDifop);
-                if (RemoteIpEndPointDifop.Address.ToString() != _targetIp || pack.Length != 1206)
+                pack = udpClientMSOP.Receive(ref RemoteIpEndPointMsop);
+                if (RemoteIpEndPointMsop.Address.ToString() != _targetIp || pack.Length != 1206)
                 {
                     Console.WriteLine(
-                        $"Invalid UDP package received! from ip:{RemoteIpEndPointDifop.Address.ToString()} pckl:{pack.Length}");
+                        $"Invalid UDP package received! from ip:{RemoteIpEndPointMsop.Address.ToString()} pckl:{pack.Length}");
                     continue;
                 }
 
@@ -135,19 +135,19 @@ namespace LeishenC16
                           pack[1200];
                 // The first packet adds zero, and pTime then grows by the gap between consecutive
                 // stamps.
-                if (pickTIDF < 0) pickTIDF = tic;
-                if (tic >= pickTIDF) pTime += (tic - pickTIDF);
+                if (prevTic < 0) prevTic = tic;
+                if (tic >= prevTic) pTime += (tic - prevTic);
                 else
                 {
                     // A backward jump under 10 s is treated as reordering and subtracted. A larger
                     // one is an hour rollover: with a previous stamp of 3599999000 and tic = 500,
                     // pTime grows by 500 + 3600000000 - 1 - 3599999000 = 1499.
-                    if (pickTIDF - tic < 10000000L)
-                        pTime -= (pickTIDF - tic);
-                    else pTime += (tic + 3600000000L - 1 - pickTIDF);
+                    if (prevTic - tic < 10000000L)
+                        pTime -= (prevTic - tic);
+                    else pTime += (tic + 3600000000L - 1 - prevTic);
                 }
 
-                pickTIDF = tic;
+                prevTic = tic;
 
                 //data area of each packet is from byte 0 to byte 1199.
                 //Data area is divided into 12 data blocks, 100 bytes for each data block.
@@ -243,7 +243,7 @@ namespace LeishenC16
                     if (scanC % 10 == 0)
                         new Thread(() =>
                         {
-                            try { Recive_DIFOP(); }
+                            try { Receive_DIFOP(); }
                             catch (ObjectDisposedException) { }
                             catch (SocketException) { }
                         }).Start();
@@ -252,19 +252,19 @@ namespace LeishenC16
 
             #region 回调
 
-            void Recive_DIFOP()
+            void Receive_DIFOP()
             {
                 while (true)
                 {
-                    var difopPack = difoPclient.Receive(ref difoPsendEndPoint);
-                    if (difoPsendEndPoint.Address.ToString() != _targetIp)
+                    var difopPack = difopClient.Receive(ref difopSendEndPoint);
+                    if (difopSendEndPoint.Address.ToString() != _targetIp)
                     {
                         Console.WriteLine("Wrong IP! Trying agian...");
                         continue;
                     }
 
                     Console.WriteLine(
-                        $"Received DIFOP from {difoPsendEndPoint.Address} on port {difoPsendEndPoint.Port}");
+                        $"Received DIFOP from {difopSendEndPoint.Address} on port {difopSendEndPoint.Port}");
                     _motSpd = difopPack[8] * 256 + difopPack[9];
                     Console.WriteLine($"电机转速{_motSpd}rpm");
                     ScanInterval = (60f / _motSpd) * 1000;
