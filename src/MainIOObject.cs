@@ -73,8 +73,8 @@ namespace LeishenC16
         /// (-1 * 360) = 2.
         /// </summary>
         public static float ThDiff(float th1, float th2) => (float) (th1 - th2 -
-                                                                     Math.Round((th1 - th2) / (360))
-                                                                     * (360));
+                                                                     Math.Round((th1 - th2) / 360)
+                                                                     * 360);
 
         /// <summary>
         /// Runs until an exception escapes, which releases both ports. The caller's thread then
@@ -88,7 +88,7 @@ namespace LeishenC16
             byte[] pack;
             udpClientMSOP.Client.Bind(new IPEndPoint(IPAddress.Any, MsopPort));
 
-            var RemoteIpEndPointMsop = new IPEndPoint(IPAddress.Any, DifopPort);
+            var RemoteIpEndPointMsop = new IPEndPoint(IPAddress.Any, MsopPort);
             Console.WriteLine($"RSLidar16 starts streaming on port {MsopPort}");
 
             //for HOST to listen to device information packets              
@@ -97,7 +97,7 @@ namespace LeishenC16
             difopClient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
             // Receive overwrites this with the actual sender, so the initial address and port only
             // fill the ref slot.
-            var difopSendEndPoint = new IPEndPoint(IPAddress.Any, MsopPort);
+            var difopSendEndPoint = new IPEndPoint(IPAddress.Any, DifopPort);
             // Blocks until the target sends a settings packet, so ScanInterval is known before any
             // point timing is computed.
             Receive_DIFOP();
@@ -323,7 +323,7 @@ namespace LeishenC16
             // attempted again every second.
             new Thread(() =>
             {
-                Console.WriteLine($"Try LeishenC16");
+                Console.WriteLine("Try LeishenC16");
                 while (true)
                 {
                     try
